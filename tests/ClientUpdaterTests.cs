@@ -34,7 +34,12 @@ public sealed class ClientUpdaterTests : IAsyncLifetime
         updater = new ClientUpdater(root);
     }
 
-    public async Task DisposeAsync() => await server.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await server.DisposeAsync();
+        Directory.Delete(site, true);
+        Directory.Delete(root, true);
+    }
 
     [Fact]
     public async Task InstallsIntoEmptyRoot()
