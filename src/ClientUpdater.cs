@@ -64,7 +64,7 @@ public sealed class ClientUpdater
                 await using (var target = File.Create(staged))
                 await using (var source = await Http.GetStreamAsync(new Uri(new Uri(settings.Manifest), wanted[i].Path)))
                     await source.CopyToAsync(target);
-                if (!string.Equals(Hash(staged), wanted[i].Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("SHA-256 mismatch: " + wanted[i].Path);
+                if (!HashIs(staged, wanted[i].Sha256)) throw new InvalidDataException("SHA-256 mismatch: " + wanted[i].Path);
                 progress((i + 1) * 90 / wanted.Length);
             }
             for (var i = 0; i < wanted.Length; i++)
@@ -100,13 +100,13 @@ public sealed class ClientUpdater
 
     string Installed(ManifestFile file) => Path.Combine(root, "Client", file.Path);
 
-    bool Matches(ManifestFile file) => string.Equals(Hash(Installed(file)), file.Sha256, StringComparison.OrdinalIgnoreCase);
+    bool Matches(ManifestFile file) => HashIs(Installed(file), file.Sha256);
 
-    static string? Hash(string path)
+    static bool HashIs(string path, string sha256)
     {
-        if (!File.Exists(path)) return null;
+        if (!File.Exists(path)) return false;
         using var stream = File.OpenRead(path);
-        return Convert.ToHexString(SHA256.HashData(stream));
+        return Convert.ToHexString(SHA256.HashData(stream)).Equals(sha256, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
