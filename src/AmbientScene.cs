@@ -31,7 +31,7 @@ artwork=(TranslateTransform)window.FindName("ArtworkMotion");scale=(ScaleTransfo
 /// A missing file yields a fresh schema 1 object. Files over 16 KiB, non-objects and any schema
 /// other than 1 throw, and callers treat that as unreadable.
 /// </summary>
-JsonObject ReadPreferences(){if(!File.Exists(preferencesPath))return new JsonObject{["schema"]=1};var info=new FileInfo(preferencesPath);if(info.Length>16384)throw new InvalidDataException("Preference size refused");if(JsonNode.Parse(File.ReadAllText(preferencesPath))is not JsonObject values)throw new InvalidDataException("Preference object required");if(values["schema"]?.GetValue<int>()!=1)throw new InvalidDataException("Preference schema refused");return values;}
+JsonObject ReadPreferences(){if(!File.Exists(preferencesPath))return new JsonObject{["schema"]=1};if(new FileInfo(preferencesPath).Length>16384)throw new InvalidDataException("Preference size refused");if(JsonNode.Parse(File.ReadAllText(preferencesPath))is not JsonObject values)throw new InvalidDataException("Preference object required");if(values["schema"]?.GetValue<int>()!=1)throw new InvalidDataException("Preference schema refused");return values;}
 /// <summary>
 /// Focus moves into the panel and returns to the Settings button. Tab cycles inside the panel.
 /// </summary>
